@@ -57,7 +57,7 @@ namespace PipeTerrainIgnoreMod
         [HarmonyPostfix]
         private static void RemoveExistingPipeOverlays()
         {
-            PipeBlueprintVisibilityPatch.ClearExistingPipeOverlays(restoreFadeMaterial: false);
+            PipeBlueprintVisibilityPatch.ClearExistingPipeOverlays(force: false);
         }
     }
 

@@ -69,7 +69,7 @@ namespace PipeTerrainIgnoreMod
         [HarmonyPostfix]
         private static void ClearAfterConnectorBuild()
         {
-            PipeBlueprintVisibilityPatch.ClearExistingPipeOverlays(restoreFadeMaterial: false);
+            PipeBlueprintVisibilityPatch.ClearExistingPipeOverlays(force: false);
         }
     }
 

@@ -7,7 +7,7 @@ using Mafi.Base.Prototypes.Logistics;
 using Mafi.Collections;
 using Mafi.Core.Factory.Transports;
 using Mafi.Core.Game;
-using Mafi.Core.Ports.IO;
+using Mafi.Core.Ports.Io;
 using Mafi.Core.Mods;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Terrain;
