@@ -1,0 +1,35 @@
+using System;
+using Mafi;
+using Mafi.Core.Game;
+using Mafi.Core.Mods;
+using Xunit;
+
+// Harmony patches and the mod's state are global, so tests never run side by side.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PipeTerrainIgnoreMod.Tests
+{
+    /// <summary>
+    /// Does the game's part, as the example does: a 32 by 32 world at ground height 2 with a hill
+    /// of height 8 over x 8..14, and the mod loaded from its manifest.json beside the tests and
+    /// taken through its lifecycle. Dispose disposes the mod.
+    /// </summary>
+    internal sealed class ModHost : IDisposable
+    {
+        public ModHost(bool isClient = true)
+        {
+            World = new GameWorld(32, 32, groundHeight: 2);
+            World.RaiseHill(8, 0, 14, 31, height: 8);
+            Mod = ModLoader.Load(AppContext.BaseDirectory);
+            Mod.RegisterPrototypes(new ProtoRegistrator());
+            Mod.RegisterDependencies(new DependencyResolverBuilder(), World.ProtosDb, gameWasLoaded: false);
+            Mod.EarlyInit(World.Resolver);
+            Mod.Initialize(World.Resolver, isClient);
+        }
+
+        public GameWorld World { get; }
+        public IMod Mod { get; }
+
+        public void Dispose() => ((IDisposable)Mod).Dispose();
+    }
+}
