@@ -2,6 +2,7 @@ using System;
 using Mafi;
 using Mafi.Core.Game;
 using Mafi.Core.Mods;
+using UnityEngine;
 using Xunit;
 
 // Harmony patches and the mod's state are global, so tests never run side by side.
@@ -12,7 +13,7 @@ namespace PipeTerrainIgnoreMod.Tests
     /// <summary>
     /// Does the game's part, as the example does: a 32 by 32 world at ground height 2 with a hill
     /// of height 8 over x 8..14, and the mod loaded from its manifest.json beside the tests and
-    /// taken through its lifecycle. Dispose disposes the mod.
+    /// taken through its lifecycle.
     /// </summary>
     internal sealed class ModHost : IDisposable
     {
@@ -30,6 +31,12 @@ namespace PipeTerrainIgnoreMod.Tests
         public GameWorld World { get; }
         public IMod Mod { get; }
 
-        public void Dispose() => ((IDisposable)Mod).Dispose();
+        /// <summary>Disposes the mod, then clears the engine's objects as a new game would.</summary>
+        public void Dispose()
+        {
+            ((IDisposable)Mod).Dispose();
+            foreach (GameObject gameObject in UnityEngine.Object.FindObjectsOfType<GameObject>())
+                UnityEngine.Object.DestroyImmediate(gameObject);
+        }
     }
 }
