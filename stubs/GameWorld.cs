@@ -1,6 +1,5 @@
 // Plain stand-in for the game itself: the world and client services that the game creates before
 // it loads mods. A host (the example, the tests) makes one, shapes the terrain and builds on it.
-using System.Linq;
 using Mafi.Base;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
@@ -32,13 +31,13 @@ namespace Mafi.Core.Game
             Terrain = new TerrainManager(width, height, groundHeight);
             var pipeShape = new IoPortShapeProto(Ids.IoPortShapes.Pipe);
             var beltShape = new IoPortShapeProto(Ids.IoPortShapes.FlatConveyor);
-            PipeProto = new TransportProto("Pipe", pipeShape, needsPillarsAtGround: true);
-            BeltProto = new TransportProto("FlatConveyor", beltShape, needsPillarsAtGround: false);
-            PipeConnectorProto = new MiniZipperProto(IdsCore.Transports.GetMiniZipperIdFor(pipeShape.Id), new EntityLayout(s_placementRange, 1, 1, 1));
-            BeltConnectorProto = new MiniZipperProto(IdsCore.Transports.GetMiniZipperIdFor(beltShape.Id), new EntityLayout(s_placementRange, 1, 1, 1));
-            PipeBalancerProto = new ZipperProto(IdsCore.Transports.GetZipperIdFor(pipeShape.Id), new EntityLayout(s_placementRange, 2, 1, 1));
-            BeltBalancerProto = new ZipperProto(IdsCore.Transports.GetZipperIdFor(beltShape.Id), new EntityLayout(s_placementRange, 2, 1, 1));
-            BuildingProto = new LayoutEntityProto(new StaticEntityProto.ID("Building"), new EntityLayout(s_placementRange, 2, 2, 2));
+            PipeProto = new TransportProto(pipeShape, needsPillarsAtGround: true);
+            BeltProto = new TransportProto(beltShape, needsPillarsAtGround: false);
+            PipeConnectorProto = new MiniZipperProto(IdsCore.Transports.GetMiniZipperIdFor(pipeShape.Id), new EntityLayout(s_placementRange, 1, 1));
+            BeltConnectorProto = new MiniZipperProto(IdsCore.Transports.GetMiniZipperIdFor(beltShape.Id), new EntityLayout(s_placementRange, 1, 1));
+            PipeBalancerProto = new ZipperProto(IdsCore.Transports.GetZipperIdFor(pipeShape.Id), new EntityLayout(s_placementRange, 2, 1));
+            BeltBalancerProto = new ZipperProto(IdsCore.Transports.GetZipperIdFor(beltShape.Id), new EntityLayout(s_placementRange, 2, 1));
+            BuildingProto = new LayoutEntityProto(new StaticEntityProto.ID("Building"), new EntityLayout(s_placementRange, 2, 2));
             foreach (Proto proto in new Proto[] { pipeShape, beltShape, PipeProto, BeltProto, PipeConnectorProto, BeltConnectorProto,
                          PipeBalancerProto, BeltBalancerProto, BuildingProto })
                 ProtosDb.Add(proto);

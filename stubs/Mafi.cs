@@ -75,7 +75,6 @@ namespace Mafi
         public HeightTilesI(int value) { Value = value; }
 
         public static implicit operator HeightTilesI(int value) => new HeightTilesI(value);
-        public static HeightTilesI operator +(HeightTilesI a, ThicknessTilesI b) => new HeightTilesI(a.Value + b.Value);
         public static bool operator ==(HeightTilesI a, HeightTilesI b) => a.Value == b.Value;
         public static bool operator !=(HeightTilesI a, HeightTilesI b) => a.Value != b.Value;
         public static bool operator <(HeightTilesI a, HeightTilesI b) => a.Value < b.Value;
@@ -158,7 +157,6 @@ namespace Mafi
         public static Fix32 FromInt(int value) => new Fix32((long)value << 16);
         public static Fix32 FromFraction(long numerator, long denominator) => new Fix32((numerator << 16) / denominator);
         public static Fix32 operator +(Fix32 a, Fix32 b) => new Fix32(a.Raw + b.Raw);
-        public static Fix32 operator -(Fix32 a, Fix32 b) => new Fix32(a.Raw - b.Raw);
     }
 
     public readonly struct ColorRgba

@@ -188,10 +188,6 @@ namespace Mafi.Core.Terrain
 
     public readonly struct RectangleTerrainArea2i
     {
-        public readonly Tile2i Origin;
-        public readonly RelTile2i Size;
-
-        public RectangleTerrainArea2i(Tile2i origin, RelTile2i size) { Origin = origin; Size = size; }
     }
 }
 
@@ -243,7 +239,6 @@ namespace Mafi.Core.Entities
         private readonly List<IEntity> m_entities = new List<IEntity>();
 
         public void Add(IEntity entity) => m_entities.Add(entity);
-        public void Remove(IEntity entity) => m_entities.Remove(entity);
 
         public bool TryGetEntity<T>(EntityId id, out T entity) where T : class, IEntity
         {
@@ -406,14 +401,8 @@ namespace Mafi.Core.Entities.Static.Layout
     {
         public readonly RelTile2i RelCoord;
         public readonly int FromHeightRel;
-        public readonly int ToHeightRel;
 
-        public OccupiedTileRelative(RelTile2i relCoord, int fromHeightRel, int toHeightRel)
-        {
-            RelCoord = relCoord;
-            FromHeightRel = fromHeightRel;
-            ToHeightRel = toHeightRel;
-        }
+        public OccupiedTileRelative(RelTile2i relCoord, int fromHeightRel) { RelCoord = relCoord; FromHeightRel = fromHeightRel; }
     }
 
     public readonly struct OccupiedVertexRelative
@@ -424,15 +413,15 @@ namespace Mafi.Core.Entities.Static.Layout
         public OccupiedVertexRelative(RelTile2i relCoord, int fromHeightRel) { RelCoord = relCoord; FromHeightRel = fromHeightRel; }
     }
 
-    /// <summary>A box of sizeX by sizeY tiles and the given height, with a vertex at each tile
-    /// corner.</summary>
+    /// <summary>A footprint of sizeX by sizeY tiles, from the origin's height up, with a vertex
+    /// at each tile corner.</summary>
     public sealed class EntityLayout
     {
         public readonly ThicknessIRange PlacementHeightRange;
         public readonly ImmutableArray<OccupiedTileRelative> OccupiedTiles;
         public readonly ImmutableArray<OccupiedVertexRelative> OccupiedVertices;
 
-        public EntityLayout(ThicknessIRange placementHeightRange, int sizeX, int sizeY, int height)
+        public EntityLayout(ThicknessIRange placementHeightRange, int sizeX, int sizeY)
         {
             PlacementHeightRange = placementHeightRange;
             var tiles = new List<OccupiedTileRelative>();
@@ -442,7 +431,7 @@ namespace Mafi.Core.Entities.Static.Layout
                 for (int y = 0; y <= sizeY; y++)
                 {
                     if (x < sizeX && y < sizeY)
-                        tiles.Add(new OccupiedTileRelative(new RelTile2i(x, y), 0, height));
+                        tiles.Add(new OccupiedTileRelative(new RelTile2i(x, y), 0));
                     vertices.Add(new OccupiedVertexRelative(new RelTile2i(x, y), 0));
                 }
             }
@@ -552,13 +541,11 @@ namespace Mafi.Core.Factory.Transports
 {
     public sealed class TransportProto : Proto
     {
-        public readonly string Name;
         public readonly IoPortShapeProto PortsShape;
         public readonly bool NeedsPillarsAtGround;
 
-        public TransportProto(string name, IoPortShapeProto portsShape, bool needsPillarsAtGround)
+        public TransportProto(IoPortShapeProto portsShape, bool needsPillarsAtGround)
         {
-            Name = name;
             PortsShape = portsShape;
             NeedsPillarsAtGround = needsPillarsAtGround;
         }

@@ -152,9 +152,6 @@ namespace UnityEngine
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
-        public int childCount => Children.Count;
-
-        public Transform GetChild(int index) => Children[index];
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
@@ -249,7 +246,6 @@ namespace UnityEngine
 
         public Shader shader { get; }
         public int renderQueue { get; set; } = 2000;
-        public Color color => GetColor("_Color");
 
         public bool HasProperty(string property) => shader != null && shader.Properties.Contains(property);
         public void SetColor(string property, Color value) => m_colors[property] = value;
@@ -258,7 +254,6 @@ namespace UnityEngine
         public int GetInt(string property) => m_ints.TryGetValue(property, out int value) ? value : 0;
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
     }
 
     /// <summary>The engine's asset bundles are built by the editor and can't be read here: any
@@ -339,7 +334,6 @@ namespace UnityEngine
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
         public static bool operator ==(Vector3 a, Vector3 b) => (a - b).magnitude < 1e-5f;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);

@@ -80,7 +80,7 @@ namespace PipeTerrainIgnoreMod.Tests
         public void IsFullyBelowTerrainIsFalseForNoTilesAndForATileOffTheMap()
         {
             var world = m_host.World;
-            var noTiles = new MiniZipperProto(world.PipeConnectorProto.Id, new EntityLayout(world.PipeConnectorProto.Layout.PlacementHeightRange, 0, 0, 1));
+            var noTiles = new MiniZipperProto(world.PipeConnectorProto.Id, new EntityLayout(world.PipeConnectorProto.Layout.PlacementHeightRange, 0, 0));
             Assert.False(PipeConnectorRules.IsFullyBelowTerrain(Request(noTiles, new Tile3i(10, 5, 4)), world.Terrain));
             Assert.False(PipeConnectorRules.IsFullyBelowTerrain(Request(world.PipeBalancerProto, new Tile3i(-1, 5, -3)), world.Terrain));
             Assert.True(PipeConnectorRules.IsFullyBelowTerrain(Request(world.PipeBalancerProto, new Tile3i(10, 5, 4)), world.Terrain));
