@@ -85,6 +85,7 @@ namespace Mafi.Unity.InputControl.Factory
         public Option<GameObject> ShowPreview(Option<TransportTrajectory> trajectory, ColorRgba? highlightColor, bool highlightOnly)
         {
             Clear();
+            // In the game, tryShowTransport is the method's second lambda or local function.
             Func<TransportTrajectory, bool> isValid = t => t.Pivots.Length >= 2;
             Option<GameObject> preview = trajectory.HasValue && isValid(trajectory.Value)
                 ? tryShowTransport(trajectory, highlightColor, highlightOnly)
