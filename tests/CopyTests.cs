@@ -30,15 +30,11 @@ namespace PipeTerrainIgnoreMod.Tests
 
         public void Dispose() => m_host.Dispose();
 
-        private Window Dialog => m_host.World.UiRoot.FindAll<Window>().SingleOrDefault();
-
         private static void Select(CopyEntityInputControllerBase controller, IStaticEntity[] entities, SubTransport[] partials = null,
             int surfaces = 0, bool isAreaSelection = true) =>
             controller.OnEntitiesSelected(new Lyst<IStaticEntity>(entities), new Lyst<SubTransport>(partials ?? new SubTransport[0]),
                 ImmutableArray<TileSurfaceCopyPasteData>.From(Enumerable.Repeat(new TileSurfaceCopyPasteData(new Tile2i(1, 1)), surfaces)),
                 ImmutableArray<TileSurfaceCopyPasteData>.Empty, isAreaSelection, isLeftClick: true, area: null);
-
-        private void Choose(string button) => Dialog.FindAll<ButtonText>().Single(b => b.Text == button).Click();
 
         [Fact]
         public void MixedAreaCopyAsksAndMakesTheBlueprintWithOrWithoutBuriedPipes()
@@ -46,17 +42,17 @@ namespace PipeTerrainIgnoreMod.Tests
             Select(m_controller, new[] { m_building, m_buriedPipe });
             Assert.Null(m_controller.Blueprint);
             EngineFrame.Step();
-            Assert.Equal("Underground pipes in copy area", Dialog.Title);
-            Assert.Contains("Copy these pipes as well?", Dialog.FindAll<Label>().Single().Text);
+            Assert.Equal("Underground pipes in copy area", m_host.Dialog.Title);
+            Assert.Contains("Copy these pipes as well?", m_host.Dialog.FindAll<Label>().Single().Text);
             Assert.True(m_host.World.GameSpeed.IsPaused);
 
-            Choose("No");
+            m_host.Choose("No");
             Assert.Equal(new[] { m_building }, m_controller.Blueprint.Entities);
             Assert.False(m_host.World.GameSpeed.IsPaused);
 
             Select(m_controller, new[] { m_building, m_buriedPipe });
             EngineFrame.Step();
-            Choose("Yes");
+            m_host.Choose("Yes");
             Assert.Equal(new[] { m_building, m_buriedPipe }, m_controller.Blueprint.Entities);
         }
 
@@ -69,7 +65,7 @@ namespace PipeTerrainIgnoreMod.Tests
         {
             Select(m_controller, new[] { m_building, m_buriedPipe });
             EngineFrame.Step();
-            Dialog.Close();
+            m_host.Dialog.Close();
             Assert.Null(m_controller.Blueprint);
 
             Select(m_controller, new[] { m_building, m_buriedPipe }, isAreaSelection: false);
@@ -87,7 +83,7 @@ namespace PipeTerrainIgnoreMod.Tests
             var partial = new SubTransport(partlyBuried, world.MakeTrajectory(world.PipeProto, new Tile3i(8, 14, 4), new Tile3i(12, 14, 4)));
             Select(m_controller, new IStaticEntity[] { m_buriedPipe }, new[] { partial }, surfaces: 1);
             EngineFrame.Step();
-            Choose("No");
+            m_host.Choose("No");
             Assert.Empty(m_controller.Blueprint.Entities);
             Assert.Empty(m_controller.Blueprint.PartialTransports);
             Assert.Equal(1, m_controller.Blueprint.SurfaceCount);
@@ -100,7 +96,7 @@ namespace PipeTerrainIgnoreMod.Tests
             Select(m_controller, new[] { m_building });
             Assert.Null(m_controller.Blueprint);
             EngineFrame.Step();
-            Choose("Yes");
+            m_host.Choose("Yes");
             Assert.Equal(2, m_controller.Blueprint.Entities.Count);
         }
     }

@@ -41,8 +41,6 @@ namespace PipeTerrainIgnoreMod.Tests
 
         public void Dispose() => m_host.Dispose();
 
-        private Window Dialog => m_host.World.UiRoot.FindAll<Window>().SingleOrDefault();
-
         private void Select(IStaticEntity[] entities, Transport partial = null, params TreeId[] trees) => m_handler.Select(
             entities,
             partial == null ? new KeyValuePair<Transport, ImmutableArray<Pair<Tile3i, Tile3i>>>[0] : new[] {
@@ -61,8 +59,6 @@ namespace PipeTerrainIgnoreMod.Tests
             keys.IsPrimaryActionUp = false;
         }
 
-        private void Choose(string button) => Dialog.FindAll<ButtonText>().Single(b => b.Text == button).Click();
-
         [Fact]
         public void MixedAreaRemovalWaitsForTheChoiceAndSendsWithOrWithoutBuriedPipes()
         {
@@ -75,18 +71,18 @@ namespace PipeTerrainIgnoreMod.Tests
             Select(new[] { m_buriedPipe, m_building }, m_partlyBuriedPipe);
             DragAndRelease();
             Assert.Empty(m_sent);
-            Assert.Null(Dialog);
+            Assert.Null(m_host.Dialog);
             Input.mousePosition = new Vector3(1900f, 100f, 0f);
             EngineFrame.Step();
-            Assert.Equal(new[] { "Demolish all", "Ignore pipes" }, Dialog.FindAll<ButtonText>().Select(b => b.Text));
+            Assert.Equal(new[] { "Demolish all", "Ignore pipes" }, m_host.Dialog.FindAll<ButtonText>().Select(b => b.Text));
             // Near the cursor, kept on the 1920 by 1080 screen.
-            Assert.Equal(new[] { 690f, 380f }, new[] { Dialog.OffsetX.Value, Dialog.OffsetY.Value });
+            Assert.Equal(new[] { 690f, 380f }, new[] { m_host.Dialog.OffsetX.Value, m_host.Dialog.OffsetY.Value });
             Assert.True(world.GameSpeed.IsPaused);
 
-            Choose("Ignore pipes");
+            m_host.Choose("Ignore pipes");
             Assert.Equal(m_building.Id, Assert.IsType<StartDeconstructionOfStaticEntityCmd>(Assert.Single(m_sent)).EntityId);
             Assert.False(world.GameSpeed.IsPaused);
-            Assert.Null(Dialog);
+            Assert.Null(m_host.Dialog);
             // The handler was deactivated: its selection is gone.
             m_handler.TryHandleMouseUp(Option<IStaticEntity>.None, m_sent.Add, false);
             Assert.Single(m_sent);
@@ -95,7 +91,7 @@ namespace PipeTerrainIgnoreMod.Tests
             Select(new[] { m_buriedPipe, m_building }, m_partlyBuriedPipe);
             DragAndRelease();
             EngineFrame.Step();
-            Choose("Demolish all");
+            m_host.Choose("Demolish all");
             Assert.Equal(3, m_sent.Count);
             Assert.False(world.GameSpeed.IsPaused);
         }
@@ -107,14 +103,14 @@ namespace PipeTerrainIgnoreMod.Tests
             Select(new[] { m_buriedPipe, m_building });
             DragAndRelease();
             EngineFrame.Step();
-            Dialog.ClickOutside();
+            m_host.Dialog.ClickOutside();
             Assert.Empty(m_sent);
             Assert.True(m_host.World.GameSpeed.IsPaused);
 
             Select(new[] { m_buriedPipe, m_building });
             DragAndRelease();
             EngineFrame.Step();
-            Choose("Demolish all");
+            m_host.Choose("Demolish all");
             Assert.Equal(2, m_sent.Count);
             Assert.True(m_host.World.GameSpeed.IsPaused);
         }
@@ -148,7 +144,7 @@ namespace PipeTerrainIgnoreMod.Tests
             m_host.World.Shortcuts.IsPrimaryActionDown = false;
 
             EngineFrame.Step();
-            Choose("Ignore pipes");
+            m_host.Choose("Ignore pipes");
             Assert.IsType<RemoveTreeCmd>(Assert.Single(m_sent));
         }
 
@@ -175,7 +171,7 @@ namespace PipeTerrainIgnoreMod.Tests
             m_host.Dispose();
             EngineFrame.Step();
             Assert.Empty(m_sent);
-            Assert.Null(Dialog);
+            Assert.Null(m_host.Dialog);
             Assert.False(m_host.World.GameSpeed.IsPaused);
         }
     }

@@ -1,7 +1,10 @@
 using System;
+using System.Linq;
 using Mafi;
 using Mafi.Core.Game;
 using Mafi.Core.Mods;
+using Mafi.Unity.UiToolkit.Component;
+using Mafi.Unity.UiToolkit.Library;
 using UnityEngine;
 using Xunit;
 
@@ -30,6 +33,11 @@ namespace PipeTerrainIgnoreMod.Tests
 
         public GameWorld World { get; }
         public IMod Mod { get; }
+
+        /// <summary>The open dialog, if any.</summary>
+        public Window Dialog => World.UiRoot.FindAll<Window>().SingleOrDefault();
+
+        public void Choose(string button) => Dialog.FindAll<ButtonText>().Single(b => b.Text == button).Click();
 
         /// <summary>Disposes the mod, then clears the engine's objects as a new game would.</summary>
         public void Dispose()
