@@ -710,8 +710,8 @@ namespace PipeTerrainIgnoreMod {
 
         internal static void DisposeMaterials() {
             // Overlays are cleared before their materials are destroyed so no live renderer keeps
-            // a destroyed material.
-            ClearExistingPipeOverlays();
+            // a destroyed material; force clears them even while the persistent view is on.
+            ClearExistingPipeOverlays(true);
             PipeConnectorVisibility.Dispose();
             foreach (Material material in s_materials.Values) {
                 if (material != null) {

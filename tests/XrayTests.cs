@@ -106,6 +106,12 @@ namespace PipeTerrainIgnoreMod.Tests
             toggle.Click();
             Assert.Empty(Named("PipeTerrainIgnore_ExistingPipe"));
             Assert.Empty(Named("PipeTerrainIgnore_BuriedConnector"));
+
+            // Disposing the materials while the view is on clears the copies instead of re-rendering them.
+            toggle.Click();
+            PipeBlueprintVisibilityPatch.DisposeMaterials();
+            Assert.Empty(Named("PipeTerrainIgnore_ExistingPipe"));
+            Assert.Empty(Named("PipeTerrainIgnore_BuriedConnector"));
         }
 
         [Fact]
