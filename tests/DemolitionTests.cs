@@ -14,7 +14,6 @@ using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
 using UnityEngine;
 using Xunit;
-using Object = UnityEngine.Object;
 
 namespace PipeTerrainIgnoreMod.Tests
 {
@@ -64,7 +63,7 @@ namespace PipeTerrainIgnoreMod.Tests
         {
             var world = m_host.World;
             m_controller.Activate();
-            GameObject[] shown = Object.FindObjectsOfType<GameObject>().Where(g => g.name == "PipeTerrainIgnore_ExistingPipe").ToArray();
+            GameObject[] shown = ModHost.Named("PipeTerrainIgnore_ExistingPipe");
             Assert.Equal(2, shown.Length);
             Assert.Equal(190f, Math.Round(shown[0].GetComponentsInChildren<MeshRenderer>(true)[0].sharedMaterial.GetColor("_Color").g * 255f));
 

@@ -32,7 +32,7 @@ namespace PipeTerrainIgnoreMod.Tests
 
         private string[] Warnings() => m_host.World.UiRoot.FindAll<CursorMessage>().Where(m => m.IsVisible).Select(m => m.Message).ToArray();
 
-        private static int PipeCopies() => UnityEngine.Object.FindObjectsOfType<GameObject>().Count(g => g.name == "PipeTerrainIgnore_ExistingPipe");
+        private static int PipeCopies() => ModHost.Named("PipeTerrainIgnore_ExistingPipe").Length;
 
         private void MoveTo(TerrainDesignationController tool, int x, int y)
         {

@@ -37,6 +37,10 @@ namespace PipeTerrainIgnoreMod.Tests
         /// <summary>The open dialog, if any.</summary>
         public Window Dialog => World.UiRoot.FindAll<Window>().SingleOrDefault();
 
+        /// <summary>The engine's objects with this name, such as the mod's see-through copies.</summary>
+        public static GameObject[] Named(string name) =>
+            UnityEngine.Object.FindObjectsOfType<GameObject>().Where(g => g.name == name).ToArray();
+
         public void Choose(string button) => Dialog.FindAll<ButtonText>().Single(b => b.Text == button).Click();
 
         /// <summary>Disposes the mod, then clears the engine's objects as a new game would.</summary>

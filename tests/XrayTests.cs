@@ -28,8 +28,6 @@ namespace PipeTerrainIgnoreMod.Tests
 
         public void Dispose() => m_host.Dispose();
 
-        private static GameObject[] Named(string name) => Object.FindObjectsOfType<GameObject>().Where(g => g.name == name).ToArray();
-
         private static GameObject[] ChildrenNamed(GameObject parent, string name) =>
             parent.GetComponentsInChildren<Transform>(true).Select(t => t.gameObject).Where(g => g.name == name).ToArray();
 
@@ -60,8 +58,8 @@ namespace PipeTerrainIgnoreMod.Tests
             EngineFrame.Step();
             Assert.NotEqual(before, arrows[0].transform.position);
 
-            Assert.Single(Named("PipeTerrainIgnore_ExistingPipe"));
-            GameObject connectorCopy = Named("PipeTerrainIgnore_BuriedConnector").Single();
+            Assert.Single(ModHost.Named("PipeTerrainIgnore_ExistingPipe"));
+            GameObject connectorCopy = ModHost.Named("PipeTerrainIgnore_BuriedConnector").Single();
             Assert.Null(connectorCopy.GetComponentsInChildren<StaticEntityMb>(true).FirstOrDefault());
             Assert.NotEmpty(connectorCopy.GetComponentsInChildren<MeshRenderer>(true));
 
@@ -75,18 +73,18 @@ namespace PipeTerrainIgnoreMod.Tests
             Assert.Empty(ChildrenNamed(connectorPreview.EntityPreviewGameObject, "PipeTerrainIgnore_ConnectorPreviewXray"));
 
             m_visualizer.ShowPreview(world.MakeTrajectory(world.BeltProto, new Tile3i(0, 5, 4), new Tile3i(20, 5, 4)), null, false);
-            Assert.Empty(Named("PipeTerrainIgnore_BuriedSection"));
-            Assert.Empty(Named("PipeTerrainIgnore_ExistingPipe"));
+            Assert.Empty(ModHost.Named("PipeTerrainIgnore_BuriedSection"));
+            Assert.Empty(ModHost.Named("PipeTerrainIgnore_ExistingPipe"));
 
             m_visualizer.ShowPreview(PipeThroughHill(), null, false);
             m_visualizer.Clear();
-            Assert.Empty(Named("PipeTerrainIgnore_ExistingPipe"));
+            Assert.Empty(ModHost.Named("PipeTerrainIgnore_ExistingPipe"));
 
             connectorPreview.RenderUpdate();
-            Assert.Single(Named("PipeTerrainIgnore_ExistingPipe"));
+            Assert.Single(ModHost.Named("PipeTerrainIgnore_ExistingPipe"));
             new StaticEntityMassPlacer(connectorPreview).Deactivate();
-            Assert.Empty(Named("PipeTerrainIgnore_ExistingPipe"));
-            Assert.Empty(Named("PipeTerrainIgnore_BuriedConnector"));
+            Assert.Empty(ModHost.Named("PipeTerrainIgnore_ExistingPipe"));
+            Assert.Empty(ModHost.Named("PipeTerrainIgnore_BuriedConnector"));
         }
 
         [Fact]
@@ -96,22 +94,22 @@ namespace PipeTerrainIgnoreMod.Tests
             var toggle = m_host.World.Toolbar.Buttons.Single();
 
             toggle.Click();
-            Assert.Single(Named("PipeTerrainIgnore_ExistingPipe"));
-            Assert.Single(Named("PipeTerrainIgnore_BuriedConnector"));
+            Assert.Single(ModHost.Named("PipeTerrainIgnore_ExistingPipe"));
+            Assert.Single(ModHost.Named("PipeTerrainIgnore_BuriedConnector"));
             m_visualizer.Clear();
             m_host.World.Toolbar.InputUpdate();
-            Assert.Single(Named("PipeTerrainIgnore_ExistingPipe"));
-            Assert.Single(Named("PipeTerrainIgnore_BuriedConnector"));
+            Assert.Single(ModHost.Named("PipeTerrainIgnore_ExistingPipe"));
+            Assert.Single(ModHost.Named("PipeTerrainIgnore_BuriedConnector"));
 
             toggle.Click();
-            Assert.Empty(Named("PipeTerrainIgnore_ExistingPipe"));
-            Assert.Empty(Named("PipeTerrainIgnore_BuriedConnector"));
+            Assert.Empty(ModHost.Named("PipeTerrainIgnore_ExistingPipe"));
+            Assert.Empty(ModHost.Named("PipeTerrainIgnore_BuriedConnector"));
 
             // Disposing the materials while the view is on clears the copies instead of re-rendering them.
             toggle.Click();
             PipeBlueprintVisibilityPatch.DisposeMaterials();
-            Assert.Empty(Named("PipeTerrainIgnore_ExistingPipe"));
-            Assert.Empty(Named("PipeTerrainIgnore_BuriedConnector"));
+            Assert.Empty(ModHost.Named("PipeTerrainIgnore_ExistingPipe"));
+            Assert.Empty(ModHost.Named("PipeTerrainIgnore_BuriedConnector"));
         }
 
         [Fact]
@@ -138,7 +136,7 @@ namespace PipeTerrainIgnoreMod.Tests
             colourless.LastInsertedProduct = new ProductSlimId(7);
 
             m_host.World.Toolbar.Buttons.Single().Click();
-            Color[] colours = Named("PipeTerrainIgnore_ExistingPipe")
+            Color[] colours = ModHost.Named("PipeTerrainIgnore_ExistingPipe")
                 .Select(g => g.GetComponentsInChildren<MeshRenderer>(true).First(r => r.GetComponent<PipeDirectionArrowAnimator>() == null))
                 .Select(r => r.sharedMaterial.GetColor("_Color")).ToArray();
             Assert.Equal(3, colours.Length);
@@ -157,10 +155,10 @@ namespace PipeTerrainIgnoreMod.Tests
             for (int frame = 0; frame < 19; frame++)
                 EngineFrame.Step();
             world.Toolbar.InputUpdate();
-            Assert.Single(Named("PipeTerrainIgnore_ExistingPipe"));
+            Assert.Single(ModHost.Named("PipeTerrainIgnore_ExistingPipe"));
             EngineFrame.Step();
             world.Toolbar.InputUpdate();
-            Assert.Equal(2, Named("PipeTerrainIgnore_ExistingPipe").Length);
+            Assert.Equal(2, ModHost.Named("PipeTerrainIgnore_ExistingPipe").Length);
         }
 
         [Fact]
