@@ -20,7 +20,6 @@ using Mafi.Unity.InputControl.Factory;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Rendering;
-using CoreR = System.Runtime.CompilerServices;
 
 namespace PipeTerrainIgnoreMod
 {
