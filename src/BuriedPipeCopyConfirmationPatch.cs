@@ -157,7 +157,7 @@ namespace PipeTerrainIgnoreMod {
             }
             s_deferredDialogObject = new GameObject("PipeTerrainIgnore_DeferredCopyDialog");
             s_deferredDialogObject.hideFlags = HideFlags.HideAndDontSave;
-            DeferredDemolitionDialog trigger = s_deferredDialogObject.AddComponent<DeferredDemolitionDialog>();
+            DeferredDialog trigger = s_deferredDialogObject.AddComponent<DeferredDialog>();
             // The dialog opens from a later Unity callback rather than inside the patched method,
             // so the window is not built while the controller is still handling input.
             trigger.Schedule(() => {

@@ -277,7 +277,7 @@ namespace PipeTerrainIgnoreMod {
         }
     }
 
-    internal sealed class DeferredDemolitionDialog : MonoBehaviour {
+    internal sealed class DeferredDialog : MonoBehaviour {
         private Action m_action;
         private int m_scheduledFrame;
 
@@ -537,7 +537,7 @@ namespace PipeTerrainIgnoreMod {
             s_deferredDialogObject = new GameObject(
                 "PipeTerrainIgnore_DeferredDemolitionDialog");
             s_deferredDialogObject.hideFlags = HideFlags.HideAndDontSave;
-            var dialog = s_deferredDialogObject.AddComponent<DeferredDemolitionDialog>();
+            var dialog = s_deferredDialogObject.AddComponent<DeferredDialog>();
             // The dialog opens from a later frame, not inside the mouse-up itself. The pending
             // removal is stored first, and the callback clears the object reference before
             // showing, since the component destroys its own GameObject after running.
