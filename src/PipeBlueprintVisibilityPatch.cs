@@ -42,7 +42,7 @@ namespace PipeTerrainIgnoreMod {
         private static bool s_shaderLoadWasAttempted;
         private static bool s_shaderWarningWasLogged;
         private static bool s_managerWarningWasLogged;
-        private static bool s_demolitionWarningWasLogged;
+        private static bool s_refreshWarningWasLogged;
 
         private sealed class ExistingPipeOverlayRecord {
             internal readonly GameObject Model;
@@ -380,9 +380,9 @@ namespace PipeTerrainIgnoreMod {
                 // Any failure tears down the overlays and logs once; the one flag is shared by all
                 // refresh paths, so only the first failure of any of them is logged.
                 ClearExistingPipeOverlays();
-                if (!s_demolitionWarningWasLogged) {
+                if (!s_refreshWarningWasLogged) {
                     Log.Warning("[PipeTerrainIgnore] Abriss-Untergrundanzeige wurde nach einem Fehler deaktiviert: " + error.Message);
-                    s_demolitionWarningWasLogged = true;
+                    s_refreshWarningWasLogged = true;
                 }
             }
         }
@@ -400,9 +400,9 @@ namespace PipeTerrainIgnoreMod {
                 }
             } catch (Exception error) {
                 ClearExistingPipeOverlays();
-                if (!s_demolitionWarningWasLogged) {
+                if (!s_refreshWarningWasLogged) {
                     Log.Warning("[PipeTerrainIgnore] Untergrundanzeige beim Bau eines Rohrverbinders wurde nach einem Fehler deaktiviert: " + error.Message);
-                    s_demolitionWarningWasLogged = true;
+                    s_refreshWarningWasLogged = true;
                 }
             }
         }
@@ -422,9 +422,9 @@ namespace PipeTerrainIgnoreMod {
                 // Forced clear here, because an unforced clear would call this method again while
                 // the persistent view is on.
                 ClearExistingPipeOverlays(true);
-                if (!s_demolitionWarningWasLogged) {
+                if (!s_refreshWarningWasLogged) {
                     Log.Warning("[PipeTerrainIgnore] Dauerhafte Untergrundansicht wurde nach einem Fehler deaktiviert: " + error.Message);
-                    s_demolitionWarningWasLogged = true;
+                    s_refreshWarningWasLogged = true;
                 }
             }
         }
@@ -442,9 +442,9 @@ namespace PipeTerrainIgnoreMod {
                 }
             } catch (Exception error) {
                 ClearExistingPipeOverlays();
-                if (!s_demolitionWarningWasLogged) {
+                if (!s_refreshWarningWasLogged) {
                     Log.Warning("[PipeTerrainIgnore] Abbau-Untergrundwarnung wurde nach einem Fehler deaktiviert: " + error.Message);
-                    s_demolitionWarningWasLogged = true;
+                    s_refreshWarningWasLogged = true;
                 }
             }
         }
@@ -733,7 +733,7 @@ namespace PipeTerrainIgnoreMod {
             s_shaderLoadWasAttempted = false;
             s_shaderWarningWasLogged = false;
             s_managerWarningWasLogged = false;
-            s_demolitionWarningWasLogged = false;
+            s_refreshWarningWasLogged = false;
             s_previewManager = null;
             s_entitiesManager = null;
             s_resolver = null;
