@@ -249,7 +249,7 @@ namespace PipeTerrainIgnoreMod
     internal static class PipeConnectorGroundConstraintPatch
     {
         [HarmonyPostfix]
-        private static void AllowFullyBuriedPipeBalancer(
+        private static void AllowFullyBuriedPipeConnector(
             IEntityWithOccupiedTilesAddRequest addRequest,
             TerrainManager ___m_terrainManager,
             ref EntityValidationResult __result)
