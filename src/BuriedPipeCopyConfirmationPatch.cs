@@ -60,7 +60,7 @@ namespace PipeTerrainIgnoreMod {
         }
 
         internal static bool HoldMixedCopyBeforeBlueprint(
-                object __instance,
+                object controller,
                 IIndexable<IStaticEntity> selectedEntities,
                 IIndexable<SubTransport> selectedPartialTransports,
                 ImmutableArray<TileSurfaceCopyPasteData> selectedSurfaces,
@@ -70,7 +70,7 @@ namespace PipeTerrainIgnoreMod {
                 RectangleTerrainArea2i? area) {
             // Only area selections made by the copy-paste controller itself are held; subclasses,
             // single clicks and the replay call pass straight to the original method.
-            if (s_replaying || __instance.GetType() != s_copyControllerType || !isAreaSelection) {
+            if (s_replaying || controller.GetType() != s_copyControllerType || !isAreaSelection) {
                 return true;
             }
             // While a copy is waiting for the user's answer, any further selection is swallowed so
@@ -120,7 +120,7 @@ namespace PipeTerrainIgnoreMod {
                 }
 
                 s_pendingCopy = new PendingCopy(
-                    __instance,
+                    controller,
                     entities,
                     partialTransports,
                     selectedSurfaces,

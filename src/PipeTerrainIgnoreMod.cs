@@ -396,11 +396,11 @@ namespace PipeTerrainIgnoreMod {
         }
 
         internal static bool HoldMixedAreaBeforeCommandsAreCreated(
-            object __instance,
+            object handler,
             Option<IStaticEntity> entityUnderCursor,
             Action<IInputCommand> scheduleCommand,
             bool useQuickRemove,
-            ref bool __result) {
+            ref bool result) {
             // While a held removal is replayed, the original must run untouched, or the replay
             // would be held again. While one is already pending, a second selection passes through
             // rather than overwriting the held one.
@@ -410,7 +410,7 @@ namespace PipeTerrainIgnoreMod {
 
             try {
                 AnalyzeSelection(
-                    __instance, out int selectedCount, out int treeCount,
+                    handler, out int selectedCount, out int treeCount,
                     out int partialCount, out int buriedCount, out int otherCount);
                 Log.Info("[PipeTerrainIgnore] Abrissrahmen ausgewertet: " +
                          selectedCount + " Objekte, " +
@@ -427,9 +427,9 @@ namespace PipeTerrainIgnoreMod {
                 // The handler instance and the original scheduleCommand are kept so that the same
                 // mouse-up can be invoked again later with the chosen filter.
                 s_pendingRemoval = new PendingAreaRemoval(
-                    __instance, entityUnderCursor, scheduleCommand, useQuickRemove);
+                    handler, entityUnderCursor, scheduleCommand, useQuickRemove);
                 QueueAreaDemolitionChoice();
-                __result = true;
+                result = true;
                 return false;
             } catch (Exception exception) {
                 LogWarningOnce(exception);
