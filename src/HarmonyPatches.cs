@@ -202,7 +202,7 @@ namespace PipeTerrainIgnoreMod
             ref ThicknessIRange placementRange = ref s_placementHeightRange(proto.Layout);
             // Keeps the top of the allowed range and lowers only the bottom to -6 tiles below the
             // reference height.
-            placementRange = new ThicknessIRange(new ThicknessTilesI(-6), placementRange.To);
+            placementRange = new ThicknessIRange(PipeDepthControlPatch.MinimumPipeRelativeHeight, placementRange.To);
 
             StaticEntityProto staticProto = (StaticEntityProto)proto;
             // A tolerance of 7 tiles is larger than the 6-tile depth limit, so a connector at full

@@ -30,7 +30,7 @@ using Mafi.Localization;
 namespace PipeTerrainIgnoreMod {
     [HarmonyPatch(typeof(TransportBuildController), "transportDown")]
     internal static class PipeDepthControlPatch {
-        private static readonly ThicknessTilesI MinimumPipeRelativeHeight = new ThicknessTilesI(-6);
+        internal static readonly ThicknessTilesI MinimumPipeRelativeHeight = new ThicknessTilesI(-6);
 
         [HarmonyPrefix]
         private static bool AllowSixUndergroundLevelsForPipes(
