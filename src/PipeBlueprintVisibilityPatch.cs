@@ -644,16 +644,16 @@ namespace PipeTerrainIgnoreMod {
             emissive.a = Math.Max(0.9f, emissive.a);
             SetColorIfPresent(material, "_Color", emissive);
             SetColorIfPresent(material, "_TintColor", emissive);
-            // Blend factors 5 and 10 are SrcAlpha and OneMinusSrcAlpha, standard alpha blending.
-            SetIntIfPresent(material, "_SrcBlend", 5);
-            SetIntIfPresent(material, "_DstBlend", 10);
-            SetIntIfPresent(material, "_Cull", 0);
-            SetIntIfPresent(material, "_CullMode", 0);
+            // Standard alpha blending.
+            SetIntIfPresent(material, "_SrcBlend", (int)BlendMode.SrcAlpha);
+            SetIntIfPresent(material, "_DstBlend", (int)BlendMode.OneMinusSrcAlpha);
+            SetIntIfPresent(material, "_Cull", (int)CullMode.Off);
+            SetIntIfPresent(material, "_CullMode", (int)CullMode.Off);
             SetIntIfPresent(material, "_ZWrite", 0);
-            // ZTest value 8 is Always in Unity's compare function enum, so the overlay draws
-            // through terrain; depth writes are off so it does not hide other objects.
-            SetIntIfPresent(material, "_ZTest", 8);
-            SetIntIfPresent(material, "unity_GUIZTestMode", 8);
+            // ZTest Always draws the overlay through terrain; depth writes are off so it does not
+            // hide other objects.
+            SetIntIfPresent(material, "_ZTest", (int)CompareFunction.Always);
+            SetIntIfPresent(material, "unity_GUIZTestMode", (int)CompareFunction.Always);
             material.EnableKeyword("_ALPHABLEND_ON");
             material.DisableKeyword("_ALPHATEST_ON");
             s_materials[color.Rgba] = material;

@@ -459,6 +459,22 @@ namespace UnityEngine.Rendering
         Off = 0,
         On = 1,
     }
+
+    public enum BlendMode
+    {
+        SrcAlpha = 5,
+        OneMinusSrcAlpha = 10,
+    }
+
+    public enum CullMode
+    {
+        Off = 0,
+    }
+
+    public enum CompareFunction
+    {
+        Always = 8,
+    }
 }
 
 namespace UnityEngine.Events
