@@ -56,7 +56,7 @@ namespace PipeTerrainIgnoreMod {
 
         [HarmonyTargetMethod]
         private static MethodBase TargetMethod() {
-            return AccessTools.Method(typeof(TransportPreviewVisualizer), PreviewFactoryMethod, null, null) ?? throw new MissingMethodException(typeof(TransportPreviewVisualizer).FullName, PreviewFactoryMethod);
+            return AccessTools.Method(typeof(TransportPreviewVisualizer), PreviewFactoryMethod) ?? throw new MissingMethodException(typeof(TransportPreviewVisualizer).FullName, PreviewFactoryMethod);
         }
 
         [HarmonyPostfix]
